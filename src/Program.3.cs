@@ -641,6 +641,11 @@ internal static partial class Program
     /// Any non-null value counts, through ToString, so success does not mean the text is non-empty.
     /// </summary>
     static bool TryString(object o, string name, out string v) { v=""; object? x=GetProp(o,name); if(x==null) return false; v=x.ToString()??""; return true; }
+    /// <summary>
+    /// The first non-blank text under the names DrawText and EntityPoints try.
+    /// </summary>
+    static bool TryGetString(object o, out string v) { foreach(string n in new[] { "Value", "Text", "TextValue", "Contents", "PlainText" }) if(TryString(o,n,out v) && !string.IsNullOrWhiteSpace(v)) return true; v=""; return false; }
+    static bool TryHeight(object o, out double h) => TryDouble(o,"Height",out h) && h > 0;
 
 
     static void WriteReportLegacy(string input, string output, Bounds b, Bounds full, string fitMode, Stats s)

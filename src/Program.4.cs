@@ -135,8 +135,8 @@ internal static partial class Program
                         scaleY = 1;
 
                     // Rotation comes from the first readable of three property names and is forced
-                    // to 0 if none is found; it is passed to Tx.Rotate as read, with no unit
-                    // conversion here.
+                    // to 0 if none is found; it is read in radians, as TryGetNested reads it, and
+                    // turned into the degrees Tx.Rotate takes.
                     if (!TryDouble(e, "Rotation", out rot) &&
                         !TryDouble(e, "RotationAngle", out rot) &&
                         !TryDouble(e, "Angle", out rot))
@@ -164,7 +164,7 @@ internal static partial class Program
                     // (104,56).
                     Tx t = Tx.Translate(-baseX, -baseY);
                     t = t.Then(Tx.Scale(scaleX, scaleY));
-                    t = t.Then(Tx.Rotate(rot));
+                    t = t.Then(Tx.Rotate(rot * 180.0 / Math.PI));
                     t = t.Then(Tx.Translate(insX, insY));
 
                     // Composing with parentTx afterwards places the block in the coordinates of
@@ -224,19 +224,19 @@ internal static partial class Program
                 sw.WriteLine($"  insert=({r.InsertX:0.###},{r.InsertY:0.###}) base=({r.BaseX:0.###},{r.BaseY:0.###}) scale=({r.ScaleX:0.###},{r.ScaleY:0.###}) rot={r.Rotation:0.######}");
                 sw.WriteLine("  local=" + l);
                 sw.WriteLine("  world=" + w);
-                sw.WriteLine($"  worldArea={Area(r.WorldBounds):0.###} maxAbs={MaxAbs(r.WorldBounds):0.###}");
+                sw.WriteLine($"  worldArea={Area(r.WorldBounds):0.###} maxAbs={MaxAbsCoordinate(r.WorldBounds):0.###}");
             }
 
             sw.WriteLine();
             sw.WriteLine("TOP 40 PER COORDINATA ASSOLUTA:");
             // Second ranking, by the largest absolute world coordinate, which surfaces references
             // placed far from the origin.
-            foreach (var r in rows.OrderByDescending(r => MaxAbs(r.WorldBounds)).Take(40))
+            foreach (var r in rows.OrderByDescending(r => MaxAbsCoordinate(r.WorldBounds)).Take(40))
             {
                 var w = r.WorldBounds == null ? "<null>" :
                     $"{r.WorldBounds.MinX:0.###},{r.WorldBounds.MinY:0.###}->{r.WorldBounds.MaxX:0.###},{r.WorldBounds.MaxY:0.###}";
 
-                sw.WriteLine($"{r.BlockName} | depth={r.Depth} | world={w} | maxAbs={MaxAbs(r.WorldBounds):0.###}");
+                sw.WriteLine($"{r.BlockName} | depth={r.Depth} | world={w} | maxAbs={MaxAbsCoordinate(r.WorldBounds):0.###}");
             }
 
             sw.WriteLine();
@@ -777,9 +777,9 @@ internal static partial class Program
                         // The position is the first readable of six candidate points and is mapped
                         // with the parent transform only; the text entity's own placement is not
                         // applied.
-                        if (TryHeight(e, out var h) && TryPointAny(e, out var p, "InsertPoint", "InsertionPoint", "Position", "Location", "FirstAlignmentPoint", "SecondAlignmentPoint"))
+                        if (TryHeight(e, out var h) && TryAnyPoint(e, out var p, "InsertPoint", "InsertionPoint", "Position", "Location", "FirstAlignmentPoint", "SecondAlignmentPoint"))
                         {
-                            var g = p.Transform(parent);
+                            var g = parent.Apply(p);
                             rows.Add((name, txt ?? "", h, g.X, g.Y));
                         }
                         else

@@ -81,6 +81,39 @@ internal static partial class Program
                 => ba.MaxX + extra >= bb.MinX && bb.MaxX + extra >= ba.MinX &&
                    ba.MaxY + extra >= bb.MinY && bb.MaxY + extra >= ba.MinY;
 
+            // Path halving keeps the trees flat; the lower-ranked root goes under the higher.
+            int Find(int x)
+            {
+                while (parent[x] != x) { parent[x] = parent[parent[x]]; x = parent[x]; }
+                return x;
+            }
+
+            void Union(int a, int b)
+            {
+                int ra = Find(a), rb = Find(b);
+                if (ra == rb) return;
+                if (rank[ra] < rank[rb]) (ra, rb) = (rb, ra);
+                parent[rb] = ra;
+                if (rank[ra] == rank[rb]) rank[ra]++;
+            }
+
+            // Primary is the group's box as a percentage of the core area; Count takes the members
+            // whose diagonal reaches 1% of diag, the third item the smaller rest, the fourth the
+            // text centred in the box, and Text that text's share of it plus the members.
+            (List<int> E, Bounds B, (double Primary, int Count, int, int, double Text) S, double Sum, double Percentile98, double Score) Summarize(List<int> members)
+            {
+                Bounds box = geom[members[0]].B;
+                foreach (int m in members) box = Merge(box, geom[m].B);
+                var diagonals = members.Select(m => Math.Sqrt(geom[m].B.Width * geom[m].B.Width + geom[m].B.Height * geom[m].B.Height)).OrderBy(v => v).ToList();
+                int count = diagonals.Count(d => d >= diag * 0.01);
+                int texts = text.Count(t => t.Cx >= box.MinX && t.Cx <= box.MaxX && t.Cy >= box.MinY && t.Cy <= box.MaxY);
+                double primary = box.Width * box.Height / (qW * qH) * 100.0;
+                double textShare = (double)texts / (texts + members.Count);
+                // Many sizeable members over a wide box rank first; text-heavy groups fall back.
+                double score = count * (1.0 + Math.Log(1.0 + primary)) * (1.0 - 0.5 * textShare);
+                return (members, box, (primary, count, members.Count - count, texts, textShare), members.Sum(m => geom[m].Area), Q(diagonals, 0.98) / diag * 100.0, score);
+            }
+
             // Boxes are visited in MinX order, so once an earlier box's MaxX+gap falls short of
             // the current MinX it can never reach a later box and can leave the active list.
             int[] xOrder = Enumerable.Range(0, n).OrderBy(i => geom[i].B.MinX).ToArray();
@@ -177,6 +210,9 @@ internal static partial class Program
             // of 800 with diag 1118 gives 56.
             double haloX = Math.Max(selected.Width * 0.07, diag * 0.012);
             double haloY = Math.Max(selected.Height * 0.07, diag * 0.012);
+            bool InHalo(Bounds b) =>
+                b.MinX >= selected.MinX - haloX && b.MaxX <= selected.MaxX + haloX &&
+                b.MinY >= selected.MinY - haloY && b.MaxY <= selected.MaxY + haloY;
             foreach (var g in geom)
             {
                 if (InHalo(g.B)) selected = Merge(selected, g.B);
