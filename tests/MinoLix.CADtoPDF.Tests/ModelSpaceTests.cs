@@ -1,0 +1,105 @@
+using static MinoLix.CADtoPDF.Tests.Cli;
+
+namespace MinoLix.CADtoPDF.Tests;
+
+public class ModelSpaceTests
+{
+    // Walls is red; Notes is blue and off.
+    static readonly string Layers = G(0, "TABLE", 2, "LAYER", 0, "LAYER", 2, "Walls", 62, 1, 0, "LAYER", 2, "Notes", 62, -5, 0, "ENDTAB");
+
+    static readonly string EveryKind =
+        G(0, "LINE", 8, "Walls", 10, 0, 20, 0, 11, 100, 21, 0) +
+        G(0, "CIRCLE", 8, "Walls", 10, 50, 20, 50, 40, 10) +
+        G(0, "ARC", 8, "Walls", 10, 20, 20, 20, 40, 8, 50, 0, 51, 180) +
+        G(0, "ELLIPSE", 8, "Notes", 10, 80, 20, 20, 11, 10, 21, 0, 40, 0.5) +
+        G(0, "LWPOLYLINE", 8, "Walls", 90, 4, 70, 1, 10, 0, 20, 0, 10, 100, 20, 0, 42, 0.1, 10, 100, 20, 70, 10, 0, 20, 70) +
+        G(0, "POLYLINE", 8, "Walls", 66, 1, 70, 0, 0, "VERTEX", 8, "Walls", 10, 10, 20, 60, 0, "VERTEX", 8, "Walls", 10, 30, 20, 65, 0, "SEQEND") +
+        G(0, "SPLINE", 8, "Notes", 71, 3, 10, 60, 20, 60, 10, 70, 20, 68, 10, 80, 20, 60, 10, 90, 20, 66) +
+        G(0, "TEXT", 8, "Notes", 10, 5, 20, 40, 40, 4, 1, "Plan text", 7, "Standard") +
+        G(0, "MTEXT", 8, "Notes", 10, 5, 20, 30, 40, 3, 3, "Multi ", 1, "line\\Pmtext") +
+        G(0, "POINT", 8, "Walls", 10, 90, 20, 10) +
+        G(0, "SOLID", 8, "Walls", 10, 60, 20, 5, 11, 70, 21, 5, 12, 60, 22, 12, 13, 70, 23, 12) +
+        G(0, "TRACE", 8, "Walls", 10, 75, 20, 5, 11, 85, 21, 5, 12, 75, 22, 8, 13, 85, 23, 8) +
+        G(0, "3DFACE", 8, "Notes", 10, 40, 20, 40, 11, 50, 21, 40, 12, 50, 22, 48, 13, 40, 23, 48);
+
+    [Fact]
+    public void EveryEntityKindIsDrawnOnOnePageWithItsDiagnostics()
+    {
+        string dxf = Dxf(EveryKind, Layers), pdf = Path.ChangeExtension(dxf, ".pdf");
+        var run = Run(dxf);
+
+        Assert.Equal(0, run.Code);
+        Assert.Contains("MINOLIX_PROGRESS|100|Conversione completata", run.Out);
+        Assert.Equal(1, Pdf(pdf).PageCount);
+        Assert.Contains(" Tj", PageContent(pdf));
+        string report = Diagnostic(pdf, ".report.txt");
+        string rendered = report[report.IndexOf("ENTITA RENDERIZZATE:")..report.IndexOf("ENTITA NON SUPPORTATE")];
+        foreach (var kind in new[] { "Line: 1", "Circle", "Arc", "Ellipse", "LwPolyline", "Polyline", "Spline", "TextEntity", "MText", "Point", "Solid", "Trace", "Face3D" })
+            Assert.Contains("  " + kind, rendered);
+        Assert.Contains("NON RENDERIZZATE:\n  nessuna", report);
+        foreach (var kind in new[] { ".hatch.txt", ".proxy.txt", ".blockdiag.txt", ".nestedfix.txt", ".basepoint.txt", ".rotation.txt", ".textdiag.txt", ".smart210.txt" })
+            Assert.True(File.Exists(Path.ChangeExtension(pdf, kind)), kind);
+        string coverage = Diagnostic(pdf, ".coverage.txt");
+        Assert.Contains("  Walls: 8", coverage);
+        Assert.Contains("  Notes: 5", coverage);
+    }
+
+    [Fact]
+    public void DwgSampleIsDrawnThroughItsDxf()
+    {
+        string pdf = Path.Combine(Directory.CreateTempSubdirectory("minolix").FullName, "sample.pdf");
+        Assert.Equal(0, Run(Sample, pdf).Code);
+
+        string report = Diagnostic(pdf, ".report.txt");
+        string rendered = report[report.IndexOf("ENTITA RENDERIZZATE:")..];
+        foreach (var kind in new[] { "Line: 3", "TextEntity: 1", "LwPolyline: 1", "Circle: 1" })
+            Assert.Contains(kind, rendered);
+        Assert.Contains("  Tavolo 1: 4", Diagnostic(pdf, ".coverage.txt"));
+    }
+
+    [Fact]
+    public void SecondArgumentNamesTheOutputAndPaperOptionsSetThePage()
+    {
+        string dxf = Dxf(EveryKind, Layers), pdf = Path.Combine(Path.GetDirectoryName(dxf)!, "sheet.pdf");
+        Assert.Equal(0, Run(dxf, pdf, "--paper=A3", "--orientation=portrait").Code);
+
+        var page = Pdf(pdf).Pages[0];
+        Assert.Equal(842, page.Width.Point, 0);
+        Assert.Equal(1191, page.Height.Point, 0);
+    }
+
+    [Fact]
+    public void CadColorDrawsLayerColoursWhereTheDefaultDrawsBlack()
+    {
+        string dxf = Dxf(EveryKind, Layers), pdf = Path.ChangeExtension(dxf, ".pdf");
+        Run(dxf, "--color=cad");
+        Assert.Contains("1 0 0 RG", PageContent(pdf));
+        Assert.Contains("0 0.314 1 RG", PageContent(pdf));
+        Run(dxf);
+        Assert.DoesNotContain("1 0 0 RG", PageContent(pdf));
+    }
+
+    [Fact]
+    public void FastWritesThePdfAndNoDiagnostics()
+    {
+        string dxf = Dxf(EveryKind, Layers), pdf = Path.ChangeExtension(dxf, ".pdf");
+        Assert.Equal(0, Run(dxf, "--fast").Code);
+        Assert.True(File.Exists(pdf));
+        Assert.Equal(new[] { "plan.dxf", "plan.pdf" }, Directory.GetFiles(Path.GetDirectoryName(dxf)!).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
+    public void MissingArgumentMissingFileAndOtherFormatsFail()
+    {
+        var none = Run();
+        Assert.Equal(2, none.Code);
+        Assert.Contains("Uso: MinoLix.CADtoPDF <file.dwg|file.dxf>", none.Out);
+
+        string dir = Directory.CreateTempSubdirectory("minolix").FullName, txt = Path.Combine(dir, "plan.txt");
+        Assert.Equal(3, Run(Path.Combine(dir, "absent.dxf")).Code);
+        File.WriteAllText(txt, "not a drawing");
+        var other = Run(txt);
+        Assert.Equal(1, other.Code);
+        Assert.Contains("Formato supportato: DWG o DXF", other.Err);
+    }
+}
