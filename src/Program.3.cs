@@ -182,11 +182,11 @@ internal static partial class Program
 
     static IEnumerable<Pt> HatchEdgePoints(object edge)
     {
-        // The edge kind is chosen by a substring of its runtime type name, tested in order. Any
-        // type name containing "line" yields only its start and end points.
+        // The edge kind is chosen by a substring of its runtime type name, tested in order. A line
+        // yields only its start and end points; a spline falls through to EntityPoints.
         string tn = edge.GetType().Name.ToLowerInvariant();
 
-        if (tn.Contains("line"))
+        if (IsLine(tn))
         {
             if (TryAnyPoint(edge, out var s, "StartPoint", "Start")) yield return s;
             if (TryAnyPoint(edge, out var e, "EndPoint", "End")) yield return e;
