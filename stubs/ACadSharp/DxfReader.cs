@@ -131,6 +131,9 @@ public static class DxfReader
                 "SOLID" => ReadCorners(new Solid(), rec),
                 "TRACE" => ReadCorners(new Trace(), rec),
                 "3DFACE" => ReadCorners(new Face3D(), rec),
+                "INSERT" => ReadInsert(rec),
+                "DIMENSION" => ReadDimension(rec),
+                "HATCH" => ReadHatch(rec),
                 _ => null,
             };
             if (e is null) return null;
@@ -140,6 +143,104 @@ public static class DxfReader
             if (rec.Has(440)) e.Transparency = new Transparency { Alpha = rec.I(440) & 0xFF };
             e.IsInvisible = rec.I(60) == 1;
             return e;
+        }
+
+        /// <summary>The block named by 2, once every block is read; null when none has that name.</summary>
+        void LinkBlock(Record rec, Action<BlockRecord?> set)
+        {
+            string name = rec.S(2) ?? "";
+            links.Add(() => set(blocks.GetValueOrDefault(name)));
+        }
+
+        Insert ReadInsert(Record rec)
+        {
+            var insert = new Insert { InsertPoint = rec.P(10), XScale = rec.D(41, 1), YScale = rec.D(42, 1), Rotation = rec.Rad(50) };
+            LinkBlock(rec, block => insert.Block = block);
+            return insert;
+        }
+
+        Dimension ReadDimension(Record rec)
+        {
+            var dimension = new Dimension
+            {
+                DefinitionPoint = rec.OptionalP(10),
+                TextReferencePoint = rec.OptionalP(11),
+                FirstPoint = rec.OptionalP(13),
+                SecondPoint = rec.OptionalP(14),
+                Measurement = rec.Has(42) ? rec.D(42) : null,
+                Text = rec.S(1),
+            };
+            LinkBlock(rec, block => dimension.Block = block);
+            return dimension;
+        }
+
+        /// <summary>Group codes repeat inside a HATCH, so its paths are read in order.</summary>
+        static Hatch ReadHatch(Record rec)
+        {
+            var hatch = new Hatch { PatternName = rec.S(2) ?? "", IsSolid = rec.I(70) == 1 };
+            var pairs = rec.Pairs;
+            int k = 0;
+            // Moves past the next pair with this code and gives its value, or null at the end.
+            string? Next(int code)
+            {
+                while (k < pairs.Count && pairs[k].Code != code) k++;
+                return k < pairs.Count ? pairs[k++].Value : null;
+            }
+            double N(int code) => Next(code) is string v ? Num(v) : 0;
+            XYZ NextPoint(int code) => new(N(code), N(code + 10), 0);
+            double Radians(double degrees) => degrees * Math.PI / 180.0;
+
+            object SplineEdge()
+            {
+                var spline = new Hatch.BoundaryPath.Spline();
+                N(94);
+                bool rational = N(73) != 0;
+                N(74);
+                int knots = (int)N(95), points = (int)N(96);
+                for (int i = 0; i < knots; i++) N(40);
+                for (int i = 0; i < points; i++) { spline.ControlPoints.Add(NextPoint(10)); if (rational) N(42); }
+                // A 97 here counts fit data only when the path's own 97 follows that data.
+                int save = k;
+                if (k < pairs.Count && pairs[k].Code == 97)
+                {
+                    k++;
+                    while (k < pairs.Count && pairs[k].Code is 11 or 21 or 12 or 22 or 13 or 23) k++;
+                    if (k >= pairs.Count || pairs[k].Code != 97) k = save;
+                }
+                return spline;
+            }
+
+            int paths = (int)N(91);
+            for (int n = 0; n < paths; n++)
+            {
+                var path = new Hatch.BoundaryPath();
+                hatch.Paths.Add(path);
+                if (((int)N(92) & 2) != 0)
+                {
+                    bool bulges = N(72) != 0;
+                    N(73);
+                    int count = (int)N(93);
+                    for (int i = 0; i < count; i++) path.Vertices.Add(new Vertex { Location = NextPoint(10), Bulge = bulges ? N(42) : 0 });
+                }
+                else
+                {
+                    int edges = (int)N(93);
+                    for (int i = 0; i < edges; i++)
+                        path.Edges.Add((int)N(72) switch
+                        {
+                            1 => new Hatch.BoundaryPath.Line { StartPoint = NextPoint(10), EndPoint = NextPoint(11) },
+                            2 => new Hatch.BoundaryPath.Arc { Center = NextPoint(10), Radius = N(40), StartAngle = Radians(N(50)), EndAngle = Radians(N(51)), CounterClockWise = N(73) != 0 },
+                            3 => new Hatch.BoundaryPath.Ellipse { Center = NextPoint(10), MajorAxisEndPoint = NextPoint(11), MinorToMajorRatio = N(40) },
+                            _ => SplineEdge(),
+                        });
+                }
+                int sources = (int)N(97);
+                for (int i = 0; i < sources; i++) Next(330);
+            }
+            // Pattern fills only; the pattern lines and seed points after them are left unread.
+            if (Next(52) is string angle) hatch.PatternAngle = Radians(Num(angle));
+            if (Next(41) is string scale) hatch.PatternScale = Num(scale);
+            return hatch;
         }
 
         static LwPolyline ReadLwPolyline(Record rec)
