@@ -77,6 +77,7 @@ public static class DxfReader
                         if (rec.S(330) is string handle) byHandle[handle.Trim()] = current;
                         break;
                     case ("BLOCKS", "ENDBLK"): current = null; break;
+                    case ("OBJECTS", "LAYOUT"): ReadLayout(rec); break;
                     case ("BLOCKS", _) or ("ENTITIES", _):
                         if (name == "VERTEX" && polyline is not null) { polyline.Vertices.Add(new Vertex { Location = rec.P(10), Bulge = rec.D(42) }); continue; }
                         var entity = ReadEntity(name, rec);
@@ -96,6 +97,18 @@ public static class DxfReader
             layer.IsOn = color >= 0;
             layer.PlotFlag = rec.I(290, 1) != 0;
             layer.LineWeight = rec.I(370, -1);
+        }
+
+        /// <summary>Paper size from the plot settings; name and block handle from the part after 100 AcDbLayout.</summary>
+        void ReadLayout(Record rec)
+        {
+            int at = rec.Pairs.FindIndex(p => p.Code == 100 && p.Value.Trim() == "AcDbLayout");
+            if (at < 0) return;
+            var own = new Record(rec.Pairs.GetRange(at, rec.Pairs.Count - at));
+            var layout = new Layout { Name = own.S(1) ?? "", PaperWidth = rec.D(44), PaperHeight = rec.D(45) };
+            string handle = own.S(330)?.Trim() ?? "";
+            links.Add(() => layout.AssociatedBlock = byHandle.GetValueOrDefault(handle));
+            doc.Layouts.Add(layout);
         }
 
         static Color? ReadColor(Record rec)
@@ -134,6 +147,7 @@ public static class DxfReader
                 "INSERT" => ReadInsert(rec),
                 "DIMENSION" => ReadDimension(rec),
                 "HATCH" => ReadHatch(rec),
+                "VIEWPORT" => new Viewport { Center = rec.P(10), Width = rec.D(40), Height = rec.D(41), ViewCenter = rec.P(12), ViewHeight = rec.D(45), TwistAngle = rec.Rad(51) },
                 _ => null,
             };
             if (e is null) return null;

@@ -65,7 +65,7 @@ public class BlockDimensionHatchTests
         Run(dxf);
         Assert.Contains("  Dimension: 1", Rendered(pdf));
         Assert.DoesNotContain("Line", Rendered(pdf));
-        Assert.Contains(" Tj", PageContent(pdf));
+        Assert.Contains("(42.5) Tj", PageContent(pdf));
     }
 
     static string EdgeHatch(string pattern, double x, string edges, int count) =>

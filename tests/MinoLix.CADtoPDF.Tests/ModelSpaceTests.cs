@@ -31,7 +31,7 @@ public class ModelSpaceTests
         Assert.Equal(0, run.Code);
         Assert.Contains("MINOLIX_PROGRESS|100|Conversione completata", run.Out);
         Assert.Equal(1, Pdf(pdf).PageCount);
-        Assert.Contains(" Tj", PageContent(pdf));
+        Assert.Contains("(Plan text) Tj", PageContent(pdf));
         string report = Diagnostic(pdf, ".report.txt");
         string rendered = report[report.IndexOf("ENTITA RENDERIZZATE:")..report.IndexOf("ENTITA NON SUPPORTATE")];
         foreach (var kind in new[] { "Line: 1", "Circle", "Arc", "Ellipse", "LwPolyline", "Polyline", "Spline", "TextEntity", "MText", "Point", "Solid", "Trace", "Face3D" })
@@ -45,12 +45,15 @@ public class ModelSpaceTests
     }
 
     [Fact]
-    public void DwgSampleIsDrawnThroughItsDxf()
+    public void DwgSampleIsDrawnInModelSpaceThroughItsDxf()
     {
         string pdf = Path.Combine(Directory.CreateTempSubdirectory("minolix").FullName, "sample.pdf");
         Assert.Equal(0, Run(Sample, pdf).Code);
 
         string report = Diagnostic(pdf, ".report.txt");
+        // Its paper layouts are empty.
+        Assert.Contains("Modalita: model", report);
+        Assert.Contains("  Layout1 | model=False | entita=0 | viewport=0", report);
         string rendered = report[report.IndexOf("ENTITA RENDERIZZATE:")..];
         foreach (var kind in new[] { "Line: 3", "TextEntity: 1", "LwPolyline: 1", "Circle: 1" })
             Assert.Contains(kind, rendered);
