@@ -38,6 +38,18 @@ public class BlockDimensionHatchTests
     }
 
     [Fact]
+    public void ABlockThatInsertsItselfStopsAtTheDepthCap()
+    {
+        string blocks = Block("Loop", 0, G(0, "LINE", 10, 0, 20, 0, 11, 1, 21, 1) + G(0, "INSERT", 2, "Loop", 10, 1, 20, 1));
+        string dxf = Dxf(G(0, "INSERT", 2, "Loop", 10, 0, 20, 0), blocks: blocks), pdf = Path.ChangeExtension(dxf, ".pdf");
+        Assert.Equal(0, Run(dxf).Code);
+
+        string report = Diagnostic(pdf, ".report.txt");
+        Assert.Contains("  Line: 16\n", report);
+        Assert.Contains("AVVISI:\n  - Profondita blocchi >16: ramo ignorato.", report);
+    }
+
+    [Fact]
     public void AttributeDefinitionIsCountedAndNotDrawn()
     {
         string blocks = Block("Tagged", 0, Square(0, 0, 10) + G(0, "ATTDEF", 10, 1, 20, 1, 40, 2, 1, "TAG?", 2, "TAG", 3, "prompt"));

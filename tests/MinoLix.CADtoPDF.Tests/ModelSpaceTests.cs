@@ -83,6 +83,29 @@ public class ModelSpaceTests
     }
 
     [Fact]
+    public void PenColourAndWeightComeFromTheEntityElseItsLayer()
+    {
+        string walls = G(0, "TABLE", 2, "LAYER", 0, "LAYER", 2, "Walls", 62, 1, 370, 50, 0, "ENDTAB");
+        string lines =
+            G(0, "LINE", 8, "Walls", 10, 0, 20, 0, 11, 100, 21, 0) +
+            G(0, "LINE", 8, "Walls", 62, 5, 370, 100, 10, 0, 20, 10, 11, 100, 21, 10) +
+            G(0, "LINE", 8, "Walls", 62, 0, 10, 0, 20, 20, 11, 100, 21, 20) +
+            G(0, "LINE", 8, "Walls", 420, 0xFF8000, 10, 0, 20, 30, 11, 100, 21, 30) +
+            G(0, "LINE", 8, "Walls", 62, 7, 10, 0, 20, 40, 11, 100, 21, 40) +
+            G(0, "HATCH", 8, "Walls", 62, 3, 440, 0x0200007F, 2, "SOLID", 70, 1, 91, 1, 92, 3, 72, 0, 73, 1, 93, 3, 10, 0, 20, 50, 10, 50, 20, 50, 10, 0, 20, 60, 97, 0);
+        string dxf = Dxf(lines, walls), pdf = Path.ChangeExtension(dxf, ".pdf");
+        Run(dxf, "--color=cad");
+
+        string content = PageContent(pdf);
+        Assert.Contains("1.417 w\n0 J\n0 j\n[]0 d\n1 0 0 RG", content);   // ByLayer: the layer's red and 0.5 mm
+        Assert.Contains("2.835 w\n0 0.314 1 RG", content);                  // its own index 5 and 1 mm
+        Assert.Contains("S\n1.417 w\n1 0 0 RG", content);                   // ByBlock falls to the layer
+        Assert.Contains("1 0.502 0 RG", content);                            // a true colour
+        Assert.Contains("0 0 0 RG", content);                                // index 7 prints black
+        Assert.Contains("0.275 0.784 0.275 rg", content);                    // half transparent green, lightened
+    }
+
+    [Fact]
     public void FastWritesThePdfAndNoDiagnostics()
     {
         string dxf = Dxf(EveryKind, Layers), pdf = Path.ChangeExtension(dxf, ".pdf");
