@@ -93,7 +93,7 @@ public static class DxfReader
         {
             var layer = Layer(rec.S(2) ?? "0");
             int color = rec.I(62, 7);
-            layer.Color = ReadColor(rec) ?? new Color { Index = (short)Math.Abs(color) };
+            layer.Color = ReadColor(rec) ?? layer.Color;
             layer.IsOn = color >= 0;
             layer.PlotFlag = rec.I(290, 1) != 0;
             layer.LineWeight = rec.I(370, -1);
