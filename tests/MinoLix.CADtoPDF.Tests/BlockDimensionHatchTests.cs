@@ -6,12 +6,6 @@ public class BlockDimensionHatchTests
 {
     static string Block(string name, double baseX, string entities) => G(0, "BLOCK", 2, name, 10, baseX, 20, 0) + entities + G(0, "ENDBLK");
 
-    static string Rendered(string pdf)
-    {
-        string report = Diagnostic(pdf, ".report.txt");
-        return report[report.IndexOf("ENTITA RENDERIZZATE:")..report.IndexOf("ENTITA NON SUPPORTATE")];
-    }
-
     [Fact]
     public void BlockReferencesAreDrawnWhereTheirInsertionsPutThem()
     {

@@ -44,6 +44,13 @@ static class Cli
 
     public static string Diagnostic(string pdf, string kind) => File.ReadAllText(Path.ChangeExtension(pdf, kind));
 
+    /// <summary>The report's ENTITA RENDERIZZATE section.</summary>
+    public static string Rendered(string pdf)
+    {
+        string report = Diagnostic(pdf, ".report.txt");
+        return report[report.IndexOf("ENTITA RENDERIZZATE:")..report.IndexOf("ENTITA NON SUPPORTATE")];
+    }
+
     /// <summary>The "Bounds usati" line of the report: MinX, MinY, MaxX, MaxY.</summary>
     public static double[] UsedBounds(string pdf)
     {

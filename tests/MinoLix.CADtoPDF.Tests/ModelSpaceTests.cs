@@ -33,7 +33,7 @@ public class ModelSpaceTests
         Assert.Equal(1, Pdf(pdf).PageCount);
         Assert.Contains("(Plan text) Tj", PageContent(pdf));
         string report = Diagnostic(pdf, ".report.txt");
-        string rendered = report[report.IndexOf("ENTITA RENDERIZZATE:")..report.IndexOf("ENTITA NON SUPPORTATE")];
+        string rendered = Rendered(pdf);
         foreach (var kind in new[] { "Line: 1", "Circle", "Arc", "Ellipse", "LwPolyline", "Polyline", "Spline", "TextEntity", "MText", "Point", "Solid", "Trace", "Face3D" })
             Assert.Contains("  " + kind, rendered);
         Assert.Contains("NON RENDERIZZATE:\n  nessuna", report);
@@ -54,7 +54,7 @@ public class ModelSpaceTests
         // Its paper layouts are empty.
         Assert.Contains("Modalita: model", report);
         Assert.Contains("  Layout1 | model=False | entita=0 | viewport=0", report);
-        string rendered = report[report.IndexOf("ENTITA RENDERIZZATE:")..];
+        string rendered = Rendered(pdf);
         foreach (var kind in new[] { "Line: 3", "TextEntity: 1", "LwPolyline: 1", "Circle: 1" })
             Assert.Contains(kind, rendered);
         Assert.Contains("  Tavolo 1: 4", Diagnostic(pdf, ".coverage.txt"));
