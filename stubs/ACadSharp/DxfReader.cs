@@ -26,12 +26,14 @@ public static class DxfReader
         public bool Has(int code) => S(code) is not null;
         public double D(int code, double fallback = 0) => S(code) is string s ? Num(s) : fallback;
         public int I(int code, int fallback = 0) => (int)D(code, fallback);
-        public double Rad(int code) => D(code) * Math.PI / 180.0;
+        public double Rad(int code) => Radians(D(code));
         public XYZ P(int code) => new(D(code), D(code + 10), D(code + 20));
         public XYZ? OptionalP(int code) => Has(code) ? P(code) : null;
     }
 
     static double Num(string s) => double.Parse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture);
+
+    static double Radians(double degrees) => degrees * Math.PI / 180.0;
 
     sealed class Parser(List<(int Code, string Value)> pairs)
     {
@@ -202,7 +204,6 @@ public static class DxfReader
             }
             double N(int code) => Next(code) is string v ? Num(v) : 0;
             XYZ NextPoint(int code) => new(N(code), N(code + 10), 0);
-            double Radians(double degrees) => degrees * Math.PI / 180.0;
 
             object SplineEdge()
             {
