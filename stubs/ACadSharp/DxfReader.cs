@@ -1,6 +1,7 @@
 // Stands in for the ACadSharp library: reads an ASCII DXF into a CadDocument, with only the
 // sections, tables and entities the program reads.
 using System.Globalization;
+using System.Text;
 using ACadSharp.Attributes;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
@@ -9,13 +10,26 @@ namespace ACadSharp.IO;
 
 public static class DxfReader
 {
-    public static CadDocument Read(string path)
+    public static CadDocument Read(string path) =>
+        new Parser(Pairs(File.ReadAllText(path, TextEncoding(Pairs(File.ReadAllText(path, Encoding.Latin1)))))).Read();
+
+    static List<(int Code, string Value)> Pairs(string text)
     {
-        var lines = File.ReadAllLines(path);
+        var lines = text.Split('\n');
         var pairs = new List<(int Code, string Value)>();
         for (int i = 0; i + 1 < lines.Length; i += 2)
-            pairs.Add((int.Parse(lines[i].Trim(), CultureInfo.InvariantCulture), lines[i + 1]));
-        return new Parser(pairs).Read();
+            pairs.Add((int.Parse(lines[i].Trim(), CultureInfo.InvariantCulture), lines[i + 1].TrimEnd('\r')));
+        return pairs;
+    }
+
+    /// <summary>UTF-8 from $ACADVER AC1021 (R2007) on; before it, the code page that $DWGCODEPAGE names.</summary>
+    static Encoding TextEncoding(List<(int Code, string Value)> pairs)
+    {
+        string? Header(string name) => pairs.SkipWhile(p => p.Code != 9 || p.Value.Trim() != name).Skip(1).Select(p => p.Value.Trim()).FirstOrDefault();
+        if (Header("$ACADVER") is not string version || string.CompareOrdinal(version, "AC1021") >= 0) return Encoding.UTF8;
+        string page = Header("$DWGCODEPAGE") ?? "ANSI_1252";
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        return Encoding.GetEncoding(int.TryParse(page[(page.LastIndexOf('_') + 1)..], out int number) ? number : 1252);
     }
 
     /// <summary>One record: the pairs after its "0 NAME" pair, up to the next code 0.</summary>

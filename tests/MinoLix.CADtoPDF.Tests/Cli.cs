@@ -12,7 +12,7 @@ static class Cli
 
     static string FindRoot(string dir) => Directory.Exists(Path.Combine(dir, "stubs", "Fonts")) ? dir : FindRoot(Path.GetDirectoryName(dir)!);
 
-    public static string Sample => Path.Combine(Root, "..", "shared", "samples", "sample_2000.dwg");
+    public static string Sample => Path.Combine(Root, "..", "shared", "samples", "sample_2018.dwg");
 
     public static (int Code, string Out, string Err) Run(params string[] args)
     {

@@ -53,11 +53,22 @@ public class ModelSpaceTests
         string report = Diagnostic(pdf, ".report.txt");
         // Its paper layouts are empty.
         Assert.Contains("Modalita: model", report);
+        Assert.Contains("  Model | model=True | entita=6", report);
         Assert.Contains("  Layout1 | model=False | entita=0 | viewport=0", report);
         string rendered = Rendered(pdf);
         foreach (var kind in new[] { "Line: 3", "TextEntity: 1", "LwPolyline: 1", "Circle: 1" })
             Assert.Contains(kind, rendered);
         Assert.Contains("  Tavolo 1: 4", Diagnostic(pdf, ".coverage.txt"));
+    }
+
+    [Fact]
+    public void TextOfADxfBeforeR2007IsReadInTheCodePageItsHeaderNames()
+    {
+        string dxf = Dxf(G(0, "TEXT", 10, 0, 20, 0, 40, 5, 1, "Città più bella è")), pdf = Path.ChangeExtension(dxf, ".pdf");
+        string header = Section("HEADER", G(9, "$ACADVER", 1, "AC1015", 9, "$DWGCODEPAGE", 3, "ANSI_1252"));
+        File.WriteAllText(dxf, header + File.ReadAllText(dxf), System.Text.Encoding.Latin1);
+        Run(dxf);
+        Assert.Contains("(Città più bella è) Tj", PageContent(pdf));
     }
 
     [Fact]
@@ -127,5 +138,7 @@ public class ModelSpaceTests
         var other = Run(txt);
         Assert.Equal(1, other.Code);
         Assert.Contains("Formato supportato: DWG o DXF", other.Err);
+        File.Move(txt, Path.ChangeExtension(txt, ".dwg"));
+        Assert.Equal(1, Run(Path.ChangeExtension(txt, ".dwg")).Code);
     }
 }
