@@ -402,9 +402,12 @@ internal static partial class Program
     private static bool DrawPolygon(XGraphics g, object e, Tx tx, Func<Pt, XPoint> map, XPen pen, XBrush brush, bool fill)
     {
         var pts = new List<Pt>();
-        // Corners are collected in this fixed order, and the outline joins them in that order.
+        // Corners are collected in this fixed order, and the outline joins them in that order,
+        // but for a SOLID or TRACE, whose outline runs first, second, fourth, third corner.
         foreach (var n in new[] { "FirstCorner", "SecondCorner", "ThirdCorner", "FourthCorner", "FirstPoint", "SecondPoint", "ThirdPoint", "FourthPoint" })
             if (TryPoint(e, n, out var p)) pts.Add(p);
+        string kind = e.GetType().Name.ToLowerInvariant();
+        if (pts.Count == 4 && (kind.Contains("solid") || kind.Contains("trace"))) (pts[2], pts[3]) = (pts[3], pts[2]);
         if (pts.Count < 2) return false;
         var qs = pts.Select(tx.Apply).Select(map).ToArray();
         // The fill needs at least three corners; with two, only a line is drawn.

@@ -72,6 +72,25 @@ public class ModelSpaceTests
     }
 
     [Fact]
+    public void RectangularSolidAndFaceFillTheirOutlineNotABowTie()
+    {
+        // A SOLID's corners run 1-2-4-3 round its outline, a 3DFACE's 1-2-3-4.
+        string dxf = Dxf(G(0, "SOLID", 10, 10, 20, 5, 11, 18, 21, 5, 12, 10, 22, 12, 13, 18, 23, 12) +
+                         G(0, "3DFACE", 10, 25, 20, 5, 11, 33, 21, 5, 12, 33, 22, 12, 13, 25, 23, 12)), pdf = Path.ChangeExtension(dxf, ".pdf");
+        Run(dxf);
+
+        var fills = PageContent(pdf).Split("h f")[..^1];
+        Assert.Equal(2, fills.Length);
+        foreach (var fill in fills)
+        {
+            var corners = fill.Split('\n').Where(l => l.EndsWith(" m") || l.EndsWith(" l")).TakeLast(4).Select(l => l.Split(' ')).ToArray();
+            // Each side of the filled rectangle keeps its x or its y.
+            for (int i = 0; i < 4; i++)
+                Assert.True(corners[i][0] == corners[(i + 1) % 4][0] ^ corners[i][1] == corners[(i + 1) % 4][1], fill);
+        }
+    }
+
+    [Fact]
     public void SecondArgumentNamesTheOutputAndPaperOptionsSetThePage()
     {
         string dxf = Dxf(EveryKind, Layers), pdf = Path.Combine(Path.GetDirectoryName(dxf)!, "sheet.pdf");
