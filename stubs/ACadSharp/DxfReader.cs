@@ -10,8 +10,13 @@ namespace ACadSharp.IO;
 
 public static class DxfReader
 {
-    public static CadDocument Read(string path) =>
-        new Parser(Pairs(File.ReadAllText(path, TextEncoding(Pairs(File.ReadAllText(path, Encoding.Latin1)))))).Read();
+    public static CadDocument Read(string path)
+    {
+        byte[] bytes = File.ReadAllBytes(path);
+        // A byte order mark, where there is one, overrides the encoding.
+        string Text(Encoding encoding) => new StreamReader(new MemoryStream(bytes), encoding).ReadToEnd();
+        return new Parser(Pairs(Text(TextEncoding(Pairs(Text(Encoding.Latin1)))))).Read();
+    }
 
     static List<(int Code, string Value)> Pairs(string text)
     {
