@@ -214,13 +214,17 @@ internal static partial class Program
         else if (TryDouble(e, "RadiusRatio", out var ratio)) minor = major * Math.Abs(ratio);
         if (major <= 0) return false;
         if (minor <= 0) minor = major;
+        // An elliptical arc runs counterclockwise from its start to its end parameter; without
+        // them, or when they span a full turn, the whole ellipse is drawn.
+        double t0 = 0, sweep = 2 * Math.PI;
+        if (TryDouble(e, "StartParameter", out var sp) && TryDouble(e, "EndParameter", out var ep) && Math.Abs(Math.IEEERemainder(ep - sp, sweep)) > 1e-9) { t0 = sp; sweep = ((ep - sp) % sweep + sweep) % sweep; }
         XPoint? prev = null;
         const int segments = 72;
-        // 72 segments through 73 points; t = 2π at the last step lands back on the first point,
-        // closing the outline.
+        // 72 segments through 73 points; for a whole ellipse the last step lands back on the
+        // first point, closing the outline.
         for (int i = 0; i <= segments; i++)
         {
-            double t = 2 * Math.PI * i / segments;
+            double t = t0 + sweep * i / segments;
             double localX = major * Math.Cos(t);
             double localY = minor * Math.Sin(t);
             double worldX = c.X + localX * Math.Cos(rot) - localY * Math.Sin(rot);

@@ -154,7 +154,7 @@ public static class DxfReader
                 "LINE" => new Line { StartPoint = rec.P(10), EndPoint = rec.P(11) },
                 "CIRCLE" => new Circle { Center = rec.P(10), Radius = rec.D(40) },
                 "ARC" => new Arc { Center = rec.P(10), Radius = rec.D(40), StartAngle = rec.Rad(50), EndAngle = rec.Rad(51) },
-                "ELLIPSE" => new Ellipse { Center = rec.P(10), MajorAxisEndPoint = rec.P(11), RadiusRatio = rec.D(40) },
+                "ELLIPSE" => new Ellipse { Center = rec.P(10), MajorAxisEndPoint = rec.P(11), RadiusRatio = rec.D(40), StartParameter = rec.D(41), EndParameter = rec.D(42, 2 * Math.PI) },
                 "LWPOLYLINE" => ReadLwPolyline(rec),
                 "POLYLINE" => new Polyline { IsClosed = (rec.I(70) & 1) != 0 },
                 "SPLINE" => ReadSpline(rec),

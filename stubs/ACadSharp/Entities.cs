@@ -36,6 +36,8 @@ public class Ellipse : Entity
     public XYZ Center { get; set; }
     public XYZ MajorAxisEndPoint { get; set; }
     public double RadiusRatio { get; set; }
+    public double StartParameter { get; set; }
+    public double EndParameter { get; set; }
 }
 
 public class Vertex

@@ -91,6 +91,18 @@ public class ModelSpaceTests
     }
 
     [Fact]
+    public void AnEllipticalArcDrawsOnlyItsSweep()
+    {
+        // The half of an ellipse from parameter 0 to π lies on one side of its major axis.
+        string dxf = Dxf(G(0, "LINE", 10, -20, 20, 0, 11, 20, 21, 0) + G(0, "ELLIPSE", 10, 0, 20, 0, 11, 20, 21, 0, 40, 0.5, 41, 0, 42, Math.PI)), pdf = Path.ChangeExtension(dxf, ".pdf");
+        Run(dxf);
+
+        var ys = PageContent(pdf).Split('\n').Where(l => l.EndsWith(" m") || l.EndsWith(" l")).Select(l => double.Parse(l.Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        Assert.Equal(2 + 2 * 72, ys.Length);
+        Assert.All(ys[2..], y => Assert.True(y >= ys[0] - 0.01, $"{y} crosses {ys[0]}"));
+    }
+
+    [Fact]
     public void SecondArgumentNamesTheOutputAndPaperOptionsSetThePage()
     {
         string dxf = Dxf(EveryKind, Layers), pdf = Path.Combine(Path.GetDirectoryName(dxf)!, "sheet.pdf");
