@@ -512,6 +512,10 @@ internal static partial class Program
         // A pattern name containing SOLID, in any case, also counts as a solid fill, even when no
         // flag is set.
         if (pattern.Contains("SOLID", StringComparison.OrdinalIgnoreCase)) solid = true;
+        // Fills and patterns are clipped to all the loops together, even-odd, so an island inside
+        // the outer boundary stays empty.
+        var area = new XGraphicsPath { FillMode = XFillMode.Alternate };
+        foreach (var loop in outlines) area.AddPolygon(loop.ToArray());
 
         foreach (var loop in outlines)
         {
@@ -519,6 +523,8 @@ internal static partial class Program
             if (qs.Length < 3) continue;
             try
             {
+                XGraphicsState fillState = g.Save();
+                g.IntersectClip(area);
                 if (solid)
                 {
                     g.DrawPolygon(new XSolidBrush(ApplyEntityTransparency(e, color)), qs, XFillMode.Winding);
@@ -527,6 +533,7 @@ internal static partial class Program
                 {
                     DrawPatternHatch(g, e, qs, color, pen);
                 }
+                g.Restore(fillState);
                 // The boundary is outlined on top of the fill or pattern. If drawing throws, the
                 // loop is outlined again with separate lines.
                 g.DrawPolygon(pen, qs);

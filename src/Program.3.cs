@@ -134,7 +134,7 @@ internal static partial class Program
     static IEnumerable<List<Pt>> HatchBoundaryLoops(object e)
     {
         // Each boundary path becomes its own loop, so holes and islands stay separate polygons for
-        // the winding fill.
+        // the even-odd fill.
         object paths = GetProp(e, "Paths") ?? GetProp(e, "BoundaryPaths");
         if (paths is System.Collections.IEnumerable en)
         {

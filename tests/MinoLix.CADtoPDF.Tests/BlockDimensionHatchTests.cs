@@ -99,10 +99,26 @@ public class BlockDimensionHatchTests
         Assert.Contains("Bounds completi: 0,0 -> 240,30", Diagnostic(pdf, ".report.txt"));
         string content = PageContent(pdf);
         Assert.Contains("0 0.706 0 rg", content);
-        Assert.Equal(3, content.Split("W* n").Length - 1);
+        // Each hatch clips its fill to its loops, and each pattern its stripes to its loop.
+        Assert.Equal(4 + 3, content.Split("W* n").Length - 1);
         string dump = Diagnostic(pdf, ".hatch.txt");
         Assert.Contains("PatternName = ANSI37", dump);
         Assert.Contains("TOTALE HATCH: 4", dump);
+    }
+
+    [Fact]
+    public void AnIslandInsideASolidHatchStaysEmpty()
+    {
+        static string Loop(double from, double to) => G(92, 3, 72, 0, 73, 1, 93, 4, 10, from, 20, from, 10, to, 20, from, 10, to, 20, to, 10, from, 20, to, 97, 0);
+        string dxf = Dxf(G(0, "HATCH", 10, 0, 20, 0, 2, "SOLID", 70, 1, 71, 0, 91, 2) + Loop(0, 40) + Loop(15, 25) + G(75, 0, 76, 1, 98, 0));
+        string pdf = Path.ChangeExtension(dxf, ".pdf");
+        Run(dxf);
+
+        // Every fill lies inside a clip of both loops, which even-odd leaves the island out of.
+        string content = PageContent(pdf);
+        string[] clips = content.Split("W* n")[..^1];
+        Assert.Equal(content.Split("h f").Length - 1, clips.Length);
+        Assert.All(clips, clip => Assert.Equal(2, clip[clip.LastIndexOf("q\n")..].Split(" m\n").Length - 1));
     }
 
     [Fact]
