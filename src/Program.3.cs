@@ -119,7 +119,7 @@ internal static partial class Program
 
         double alpha = -1;
         foreach (string name in new[] { "Alpha", "Value", "TransparencyValue" })
-            if (TryDouble(t, name, out alpha)) break;
+            if (TryDouble(t, name, out var value)) { alpha = value; break; }
 
         if (alpha < 0) return c;
 
@@ -198,8 +198,7 @@ internal static partial class Program
             if (TryPoint(edge, "Center", out var c) && TryDouble(edge, "Radius", out double r) &&
                 TryDouble(edge, "StartAngle", out double sa) && TryDouble(edge, "EndAngle", out double ea))
             {
-                bool ccw = true;
-                TryBool(edge, "CounterClockWise", out ccw);
+                bool ccw = !TryBool(edge, "CounterClockWise", out var ccwFlag) || ccwFlag;
                 const double TAU = Math.PI * 2.0;
                 double delta;
                 // Equal start and end angles mean a full circle. Otherwise the sweep is forced
