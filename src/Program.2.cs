@@ -217,7 +217,11 @@ internal static partial class Program
         // An elliptical arc runs counterclockwise from its start to its end parameter; without
         // them, or when they span a full turn, the whole ellipse is drawn.
         double t0 = 0, sweep = 2 * Math.PI;
-        if (TryDouble(e, "StartParameter", out var sp) && TryDouble(e, "EndParameter", out var ep) && Math.Abs(Math.IEEERemainder(ep - sp, sweep)) > 1e-9) { t0 = sp; sweep = ((ep - sp) % sweep + sweep) % sweep; }
+        if (TryDouble(e, "StartParameter", out var sp) && TryDouble(e, "EndParameter", out var ep))
+        {
+            double span = Math.IEEERemainder(ep - sp, sweep);
+            if (Math.Abs(span) > 1e-9) { t0 = sp; sweep = span > 0 ? span : span + sweep; }
+        }
         XPoint? prev = null;
         const int segments = 72;
         // 72 segments through 73 points; for a whole ellipse the last step lands back on the
@@ -523,17 +527,22 @@ internal static partial class Program
             if (qs.Length < 3) continue;
             try
             {
+                // Restoring in finally keeps the clip off the outline and later drawing, even when
+                // the fill throws.
                 XGraphicsState fillState = g.Save();
-                g.IntersectClip(area);
-                if (solid)
+                try
                 {
-                    g.DrawPolygon(new XSolidBrush(ApplyEntityTransparency(e, color)), qs, XFillMode.Winding);
+                    g.IntersectClip(area);
+                    if (solid)
+                    {
+                        g.DrawPolygon(new XSolidBrush(ApplyEntityTransparency(e, color)), qs, XFillMode.Winding);
+                    }
+                    else
+                    {
+                        DrawPatternHatch(g, e, qs, color, pen);
+                    }
                 }
-                else
-                {
-                    DrawPatternHatch(g, e, qs, color, pen);
-                }
-                g.Restore(fillState);
+                finally { g.Restore(fillState); }
                 // The boundary is outlined on top of the fill or pattern. If drawing throws, the
                 // loop is outlined again with separate lines.
                 g.DrawPolygon(pen, qs);
