@@ -24,7 +24,7 @@ static partial class Program
     /// "out/plan.report.txt". The selected-layout and bounds lines are written only when those
     /// arguments are non-null, and each counter section is sorted by type name.
     /// </summary>
-    static void WriteReportV13(string input,string output,string mode,LayoutInfo selected,List<LayoutInfo> layouts,Stats s,Bounds full=null,Bounds used=null)
+    static void WriteReport(string input,string output,string mode,LayoutInfo selected,List<LayoutInfo> layouts,Stats s,Bounds full=null,Bounds used=null)
     {
         var sb=new System.Text.StringBuilder();
         sb.AppendLine("MinoLix CAD Converter Test 1.1 - rapporto conversione");

@@ -68,7 +68,7 @@ internal static partial class Program
             double diag = Math.Sqrt(qW * qW + qH * qH);
             // Early CAD drawings are often made of many small independent edges.
             // The gap must be large relative to the main drawing, not relative to the smallest lines,
-            // otherwise the anti-BBLOAT guard can wrongly discard the scene.
+            // otherwise the coverage check at the end can wrongly discard the scene.
             double gap = Math.Max(diag * 0.018, Math.Min(qW, qH) * 0.028);
 
             int n = geom.Count;
@@ -168,7 +168,7 @@ internal static partial class Program
             ReportProgress(64, "Selezione vista principale");
             if (ranked.Count == 0) return PadBounds(fallback, 0.045);
 
-            // SMART FIT v2.10.2: scegli la vista principale reale, non il contenitore di tutto.
+            // Scegli la vista principale reale, non il contenitore di tutto.
             var main = ranked[0];
             Bounds selected = main.B;
             double mainArea = Math.Max(1e-9, main.S.Primary);
@@ -254,7 +254,7 @@ internal static partial class Program
         }
     }
 
-    private static void WriteSmart210Report(IEnumerable<object> model, string outputPdf)
+    private static void WritePrintableEntityReport(IEnumerable<object> model, string outputPdf)
     {
         // Any failure while writing the report is swallowed, so it never affects the PDF output.
         try

@@ -113,7 +113,7 @@ static partial class Program
             {
                 Console.WriteLine($"Layout selezionato: {chosen.Name} ({chosen.Entities.Count} entita Paper Space)");
                 RenderPaperLayout(entities, chosen, output, stats);
-                if (!fast) WriteReportV13(input, output, "paper", chosen, layouts, stats, null, null);
+                if (!fast) WriteReport(input, output, "paper", chosen, layouts, stats, null, null);
             }
             else
             {
@@ -148,7 +148,7 @@ static partial class Program
                 ReportProgress(76, "Rendering PDF");
                 RenderPdf(entities, drawing, output, stats);
                 ReportProgress(96, "PDF renderizzato e salvato");
-                if (!fast) WriteReportV13(input, output, "model", null, layouts, stats, bounds, drawing);
+                if (!fast) WriteReport(input, output, "model", null, layouts, stats, bounds, drawing);
             }
             // These reports run after the PDF is saved, so a failure in any of them still returns
             // 1 even though the PDF exists.
@@ -161,7 +161,7 @@ static partial class Program
                 WriteBasePointDiagnostic(entities, output);
                 WriteRotationDiagnostic(entities, output);
                 WriteTextAnomalyReport(entities, output);
-                WriteSmart210Report(entities, output);
+                WritePrintableEntityReport(entities, output);
             }
             ReportProgress(100, "Conversione completata");
             Console.WriteLine("Creato: " + output);
