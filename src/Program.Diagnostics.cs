@@ -799,8 +799,8 @@ internal static partial class Program
             Walk(model, Tx.Identity, 0);
 
             var folder = Path.GetDirectoryName(outputPdf) ?? ".";
-            var name2 = Path.GetFileNameWithoutExtension(outputPdf);
-            var report = Path.Combine(folder, name2 + ".textdiag.txt");
+            var stem = Path.GetFileNameWithoutExtension(outputPdf);
+            var report = Path.Combine(folder, stem + ".textdiag.txt");
 
             // The median ignores zero heights and takes the element at index Count/2, the upper
             // middle for an even count: heights 1, 2, 3, 4 give 3, and no positive heights give 0.

@@ -54,12 +54,12 @@ internal static partial class Program
         // If too many boxes were dropped, the outlier test is treated as unreliable and the full
         // extents are used.
         if (kept.Count < Math.Max(4, boxes.Count / 3)) return full;
-        var b2 = kept[0];
-        for (int i=1;i<kept.Count;i++) b2 = Merge(b2, kept[i]);
-        double fitted = (b2.Width * b2.Height) / Math.Max(0.000000001, fullArea);
+        var keptBounds = kept[0];
+        for (int i=1;i<kept.Count;i++) keptBounds = Merge(keptBounds, kept[i]);
+        double fitted = (keptBounds.Width * keptBounds.Height) / Math.Max(0.000000001, fullArea);
         // The trimmed bounds are used only when they cut away at least a quarter of the full area;
         // smaller gains keep the full extents.
-        if (fitted < 0.75) return b2;
+        if (fitted < 0.75) return keptBounds;
         return full;
     }
 
@@ -75,15 +75,15 @@ internal static partial class Program
         page.Orientation = SelectedOrientation(b.Width >= b.Height);
         using var gfx = XGraphics.FromPdfPage(page);
         const double pageMargin = 12.0;
-        double avail_w = page.Width.Point - pageMargin * 2.0;
-        double avail_h = page.Height.Point - pageMargin * 2.0;
+        double availableWidth = page.Width.Point - pageMargin * 2.0;
+        double availableHeight = page.Height.Point - pageMargin * 2.0;
         // Uniform scale, so the drawing is not distorted. Example: 571 by 818 points available and
         // bounds of 100 by 50 give min(5.71, 16.36) = 5.71.
-        double scale = Math.Min(avail_w / b.Width, avail_h / b.Height);
+        double scale = Math.Min(availableWidth / b.Width, availableHeight / b.Height);
         // These offsets center the scaled drawing in the leftover space. With the numbers above,
         // ox = 12 and oy = 12 + (818 - 285.5) / 2 = 278.25.
-        double ox = pageMargin + (avail_w - b.Width * scale) / 2.0;
-        double oy = pageMargin + (avail_h - b.Height * scale) / 2.0;
+        double ox = pageMargin + (availableWidth - b.Width * scale) / 2.0;
+        double oy = pageMargin + (availableHeight - b.Height * scale) / 2.0;
         // XGraphics puts the origin at the top left with y growing downward, so the drawing's y is
         // subtracted from the page height to keep it upright.
         XPoint Map(Pt p) => new(ox + (p.X - b.MinX) * scale, page.Height.Point - (oy + (p.Y - b.MinY) * scale));
@@ -282,7 +282,7 @@ internal static partial class Program
         for (int i = 1; i < pts.Count; i++) g.DrawLine(pen, pts[i - 1], pts[i]);
         // The closing edge is drawn only with more than two points, so a two-point closed polyline
         // does not retrace its only line.
-        if (pts.Count > 2 && ((TryBool(e, "IsClosed", out var closedTransformed) && closedTransformed) || (TryBool(e, "Closed", out var closedFlag) && closedFlag))) g.DrawLine(pen, pts[pts.Count - 1], pts[0]);
+        if (pts.Count > 2 && ((TryBool(e, "IsClosed", out var isClosedFlag) && isClosedFlag) || (TryBool(e, "Closed", out var closedFlag) && closedFlag))) g.DrawLine(pen, pts[pts.Count - 1], pts[0]);
         return true;
     }
 
@@ -299,13 +299,12 @@ internal static partial class Program
         double theta = 4.0 * Math.Atan(bulge);
         double radius = Math.Abs(chord / (2.0 * Math.Sin(theta / 2.0)));
         double mx = (p1.X + p2.X) / 2.0, my = (p1.Y + p2.Y) / 2.0;
-        // Despite its name, this is the signed distance from the chord midpoint to the center
-        // along the left normal, not the arc height.
-        double sagitta = chord / (2.0 * Math.Tan(theta / 2.0));
+        // The signed distance from the chord midpoint to the center along the left normal.
+        double centerOffset = chord / (2.0 * Math.Tan(theta / 2.0));
         // normale sinistra rispetto al verso
         double nx = -chordDy / chord, ny = chordDx / chord;
-        double cx = mx + nx * sagitta;
-        double cy = my + ny * sagitta;
+        double cx = mx + nx * centerOffset;
+        double cy = my + ny * centerOffset;
         // The sweep starts at p1's angle about the center and adds theta. In the example it runs
         // from π to 2π, passing (1, -1) and ending at p2.
         double start = Math.Atan2(p1.Y - cy, p1.X - cx);

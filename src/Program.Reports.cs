@@ -235,7 +235,7 @@ static partial class Program
             if(pts.Count<30) return current;
             var xs=pts.Select(p=>p.X).OrderBy(x=>x).ToList();
             var ys=pts.Select(p=>p.Y).OrderBy(y=>y).ToList();
-            double RawW=xs[xs.Count-1]-xs[0], RawH=ys[ys.Count-1]-ys[0];
+            double rawW=xs[xs.Count-1]-xs[0], rawH=ys[ys.Count-1]-ys[0];
             // Linear-interpolated percentile on a sorted list: with 200 values and q=0.01,
             // pos=1.99, giving a[1]+0.99*(a[2]-a[1]); with 101 values pos=1.0 returns a[1]
             // exactly.
@@ -243,9 +243,9 @@ static partial class Program
             double minX=Q(xs,0.01), maxX=Q(xs,0.99), minY=Q(ys,0.01), maxY=Q(ys,0.99);
             // The 1e-9 floor keeps the ratios below finite when every point shares one coordinate.
             double qW=Math.Max(1e-9,maxX-minX), qH=Math.Max(1e-9,maxY-minY);
-            // If the 1st–99th percentile span is 0..100 but one point sits at 500, RawW/qW=5,
+            // If the 1st–99th percentile span is 0..100 but one point sits at 500, rawW/qW=5,
             // which is at least 3, so outliers are assumed.
-            bool outlierLikely=(RawW/qW>=3.0)||(RawH/qH>=3.0);
+            bool outlierLikely=(rawW/qW>=3.0)||(rawH/qH>=3.0);
             if(!outlierLikely) return current;
             // Pads 2.5% of the percentile span on each side: qW=100 gives 2.5, so 0..100 becomes
             // -2.5..102.5.

@@ -483,13 +483,13 @@ static partial class Program
         // A single scale keeps proportions. On A4 landscape, about 842 by 595 points, the usable
         // area is 810 by 563, so a 420 by 297 frame scales by min(1.93, 1.90) = 1.90 and is
         // centred horizontally.
-        double u = page.Width.Point - margin * 2, v = page.Height.Point - margin * 2, sc = Math.Min(u / bounds.Width, v / bounds.Height);
-        double ox = margin + (u - bounds.Width * sc) / 2.0, oy = margin + (v - bounds.Height * sc) / 2.0;
-        // A point at MinY lands at oy + Height*sc, the bottom edge of the scaled frame, and a
+        double usableWidth = page.Width.Point - margin * 2, usableHeight = page.Height.Point - margin * 2, scale = Math.Min(usableWidth / bounds.Width, usableHeight / bounds.Height);
+        double ox = margin + (usableWidth - bounds.Width * scale) / 2.0, oy = margin + (usableHeight - bounds.Height * scale) / 2.0;
+        // A point at MinY lands at oy + Height*scale, the bottom edge of the scaled frame, and a
         // point at MaxY lands at oy.
-        XPoint map(Pt p) => new(ox + (p.X - bounds.MinX) * sc, oy + (bounds.Height - (p.Y - bounds.MinY)) * sc);
-        RenderEntities(gfx, paperEntities, Tx.Identity, map, sc, stats, 0);
-        foreach (var vp in viewports) RenderViewport(gfx, model, vp, map, sc, stats);
+        XPoint map(Pt p) => new(ox + (p.X - bounds.MinX) * scale, oy + (bounds.Height - (p.Y - bounds.MinY)) * scale);
+        RenderEntities(gfx, paperEntities, Tx.Identity, map, scale, stats, 0);
+        foreach (var vp in viewports) RenderViewport(gfx, model, vp, map, scale, stats);
         doc.Save(output);
     }
 
@@ -590,7 +590,7 @@ static partial class Program
         // The major radius is the length of the axis vector, so an axis of (3,4) gives 5. With a
         // ratio of 0.5 the minor radius is 2.5, and the box spans ±5 across and ±2.5 up around the
         // centre.
-        if (t.Contains("ellipse")) { if (TryPoint(e, "Center", out var c)) { double r = 0, ridge = 0; if (TryPoint(e, "MajorAxisEndPoint", out var ma)) r = Math.Sqrt(ma.X * ma.X + ma.Y * ma.Y); if (r <= 0 && TryDouble(e, "MajorRadius", out var mr)) r = mr; if (TryDouble(e, "MinorRadius", out var mi)) ridge = mi; if (ridge <= 0 && TryDouble(e, "RadiusRatio", out var ra)) ridge = r * Math.Abs(ra); if (r > 0) { if (ridge <= 0) ridge = r; yield return new Pt(c.X - r, c.Y - ridge); yield return new Pt(c.X + r, c.Y + ridge); } } yield break; }
+        if (t.Contains("ellipse")) { if (TryPoint(e, "Center", out var c)) { double r = 0, minor = 0; if (TryPoint(e, "MajorAxisEndPoint", out var ma)) r = Math.Sqrt(ma.X * ma.X + ma.Y * ma.Y); if (r <= 0 && TryDouble(e, "MajorRadius", out var mr)) r = mr; if (TryDouble(e, "MinorRadius", out var mi)) minor = mi; if (minor <= 0 && TryDouble(e, "RadiusRatio", out var ra)) minor = r * Math.Abs(ra); if (r > 0) { if (minor <= 0) minor = r; yield return new Pt(c.X - r, c.Y - minor); yield return new Pt(c.X + r, c.Y + minor); } } yield break; }
         if (t.Contains("polyline") || t.Contains("spline")) { foreach (var p in PolylinePoints(e)) yield return p; yield break; }
         // Text size is estimated, not measured: each character counts as 0.62 heights wide and
         // each line as 1.25 heights tall, unless a positive Width is stored. Height 2.5 with 10
