@@ -620,9 +620,9 @@ internal static partial class Program
     static bool TryPoint(object o, string name, out Pt p)
     {
         p = new Pt(0,0); object? v = GetProp(o,name); if(v==null) return false;
-        // Both X and Y must convert to finite numbers. The comparison only serves to assign p
-        // within the expression.
-        return TryDouble(v,"X",out double x) && TryDouble(v,"Y",out double y) && ((p = new Pt(x,y))!=null);
+        // Both X and Y must convert to finite numbers.
+        if(!TryDouble(v,"X",out double x) || !TryDouble(v,"Y",out double y)) return false;
+        p = new Pt(x,y); return true;
     }
     static bool TryDouble(object o, string name, out double v)
     {

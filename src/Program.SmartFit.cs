@@ -368,5 +368,5 @@ internal static partial class Program
         public readonly List<string> Warnings = new List<string>();
     }
 
-    private sealed partial record LayoutInfo(string Name, object LayoutObject, List<object> Entities, bool IsModel, double? PaperWidthMm, double? PaperHeightMm);
+    private sealed record LayoutInfo(string Name, object LayoutObject, List<object> Entities, bool IsModel, double? PaperWidthMm, double? PaperHeightMm);
 }

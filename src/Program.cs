@@ -80,8 +80,7 @@ static partial class Program
             // Materialised once because the same list is walked many times: for bounds, for
             // fitting, for rendering and for each diagnostic.
             var entities = GetModelSpaceEntities(doc).ToList();
-            int progressAfterLoad = 18;
-            ReportProgress(progressAfterLoad, $"Analisi Model Space: {entities.Count} entità");
+            ReportProgress(18, $"Analisi Model Space: {entities.Count} entità");
             var layouts = DiscoverLayouts(doc);
             ReportProgress(22, "Layout e spazi CAD analizzati");
 
@@ -473,8 +472,8 @@ static partial class Program
         doc.Info.Title = Path.GetFileNameWithoutExtension(output);
         doc.Info.Creator = "MinoLix CAD Converter Test 1.1";
         var page = doc.AddPage();
-        double paperW = (double)(layout.PaperWidthMm ?? bounds.Width);
-        double paperH = (double)(layout.PaperHeightMm ?? bounds.Height);
+        double paperW = layout.PaperWidthMm ?? bounds.Width;
+        double paperH = layout.PaperHeightMm ?? bounds.Height;
         bool paperLandscape = paperW >= paperH;
         page.Size = SelectedPageSize();
         page.Orientation = SelectedOrientation(paperLandscape);
@@ -613,7 +612,7 @@ static partial class Program
             yield break;
         }
         if (t.Contains("point")) { if (TryAnyPoint(e, out var p, new[] { "Location", "Position" })) yield return p; yield break; }
-        if (t.Contains("solid") || t.Contains("face") || t.Contains("trace")) { for (int ai = 1; ai <= 4; ai++) { if (TryPoint(e, "FirstCorner", out var a0) && ai == 1) yield return a0; } string[] names = { "FirstCorner", "SecondCorner", "ThirdCorner", "FourthCorner", "FirstPoint", "SecondPoint", "ThirdPoint", "FourthPoint" }; for (int ni = 0; ni < names.Length; ni++) { string nm = names[ni]; if (TryPoint(e, nm, out var pt2)) yield return pt2; } yield break; }
+        if (t.Contains("solid") || t.Contains("face") || t.Contains("trace")) { if (TryPoint(e, "FirstCorner", out var first)) yield return first; string[] names = { "FirstCorner", "SecondCorner", "ThirdCorner", "FourthCorner", "FirstPoint", "SecondPoint", "ThirdPoint", "FourthPoint" }; foreach (var name in names) if (TryPoint(e, name, out var corner)) yield return corner; yield break; }
         if (t.Contains("hatch"))
         {
             foreach (var p in HatchBoundaryPoints(e)) yield return p;
