@@ -98,9 +98,9 @@ internal static partial class Program
             }
 
             // Primary is the group's box as a percentage of the core area; Count takes the members
-            // whose diagonal reaches 1% of diag, the third item the smaller rest, the fourth the
-            // text centred in the box, and Text that text's share of it plus the members.
-            (List<int> E, Bounds B, (double Primary, int Count, int, int, double Text) S, double Sum, double Percentile98, double Score) Summarize(List<int> members)
+            // whose diagonal reaches 1% of diag, Small the smaller rest, Texts the text centred in
+            // the box, and Text that text's share of it plus the members.
+            (List<int> E, Bounds B, (double Primary, int Count, int Small, int Texts, double Text) S, double Sum, double Percentile98, double Score) Summarize(List<int> members)
             {
                 Bounds box = geom[members[0]].B;
                 foreach (int m in members) box = Merge(box, geom[m].B);
@@ -161,7 +161,7 @@ internal static partial class Program
             }
             var candidates = comps.Values.ToList();
             ReportProgress(61, $"Valutazione {candidates.Count} gruppi geometrici");
-            List<(List<int> E, Bounds B, (double Primary, int Count, int, int, double Text) S, double Sum, double Percentile98, double Score)> ranked =
+            List<(List<int> E, Bounds B, (double Primary, int Count, int Small, int Texts, double Text) S, double Sum, double Percentile98, double Score)> ranked =
                 candidates.Select(Summarize).ToList();
             // Highest score first; the top group becomes the main view.
             ranked = ranked.OrderByDescending(x => x.Score).ToList();
